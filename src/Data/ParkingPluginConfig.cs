@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json;
 
 namespace ParkingPlugin.Data
 {
@@ -30,8 +31,11 @@ namespace ParkingPlugin.Data
         public string LastQuickBillingMode { get; set; } = "Hourly";
         public GateWebhookConfig GateWebhooks { get; set; } = new GateWebhookConfig();
 
+        // Replaced on load, so the saved lists do not add to the defaults.
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<VehicleTariffRule> Tariffs { get; set; } = CreateDefaultTariffs();
 
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<ValidationDiscountRule> ValidationRules { get; set; } = new List<ValidationDiscountRule>
         {
             new ValidationDiscountRule { Code = "MALL2HR", Description = "Mall 2 Hours Free", DiscountType = "FREE_HOURS", Value = 2m, IsActive = true },
