@@ -27,7 +27,7 @@ namespace ParkingPlugin.Tests
         [Theory]
         [InlineData(null)]
         [InlineData("   ")]
-        public void BlankCompanyPathFallsBackToTheBaseDirectory(string companyDbPath)
+        public void BlankCompanyPathFallsBackToTheBaseDirectory(string? companyDbPath)
         {
             Assert.Equal(AppDomain.CurrentDomain.BaseDirectory, ParkingConfigService.ResolveCompanyDirectory(companyDbPath));
         }

@@ -21,7 +21,7 @@ namespace ParkingPlugin.Tests
         [InlineData("")]
         [InlineData("2026-03-02 09:05")]
         [InlineData("20260302090542")]
-        public void OtherTimestampFormatsDoNotParse(string text)
+        public void OtherTimestampFormatsDoNotParse(string? text)
         {
             Assert.False(ParkingFieldMap.TryParseTimestamp(text, out _));
         }
@@ -35,7 +35,7 @@ namespace ParkingPlugin.Tests
         [Theory]
         [InlineData(" ab 12-cd ", "AB12CD")]
         [InlineData(null, "")]
-        public void PlateIsNormalised(string plate, string expected)
+        public void PlateIsNormalised(string? plate, string expected)
         {
             Assert.Equal(expected, ParkingFieldMap.NormalizePlate(plate));
         }

@@ -12,7 +12,7 @@ namespace ParkingPlugin.Tests
         [Theory]
         [InlineData("suv/van", "SUV/Van")]
         [InlineData("Bus", null)]
-        public void TariffIsFoundByVehicleTypeInAnyCase(string vehicleType, string expected)
+        public void TariffIsFoundByVehicleTypeInAnyCase(string vehicleType, string? expected)
         {
             Assert.Equal(expected, new ParkingPluginConfig().GetTariffForVehicle(vehicleType)?.VehicleType);
         }

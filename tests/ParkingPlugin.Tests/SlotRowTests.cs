@@ -24,7 +24,7 @@ namespace ParkingPlugin.Tests
         [InlineData("Car", 0, "Car|Capacity=1")]
         [InlineData("", 2, "Capacity=2")]
         [InlineData(null, 0, "")]
-        public void SlotRuleIsWrittenBackInTheFormItIsRead(string vehicleType, int capacity, string expected)
+        public void SlotRuleIsWrittenBackInTheFormItIsRead(string? vehicleType, int capacity, string expected)
         {
             Assert.Equal(expected, SlotRow.FormatRule(vehicleType, capacity));
         }
