@@ -26,18 +26,10 @@ namespace DevExpress.Drawing.Printing
 {
     public class DXMargins
     {
+        // The export draws the code alone, so margins are not kept.
         public DXMargins(float left, float right, float top, float bottom)
         {
-            Left = left;
-            Right = right;
-            Top = top;
-            Bottom = bottom;
         }
-
-        public float Left { get; }
-        public float Right { get; }
-        public float Top { get; }
-        public float Bottom { get; }
     }
 }
 
