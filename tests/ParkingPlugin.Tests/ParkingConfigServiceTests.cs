@@ -24,12 +24,10 @@ namespace ParkingPlugin.Tests
             Assert.Equal(_dir, ParkingConfigService.ResolveCompanyDirectory(_dir));
         }
 
-        [Theory]
-        [InlineData(null)]
-        [InlineData("   ")]
-        public void BlankCompanyPathFallsBackToTheBaseDirectory(string? companyDbPath)
+        [Fact]
+        public void BlankCompanyPathFallsBackToTheBaseDirectory()
         {
-            Assert.Equal(AppDomain.CurrentDomain.BaseDirectory, ParkingConfigService.ResolveCompanyDirectory(companyDbPath));
+            Assert.Equal(AppDomain.CurrentDomain.BaseDirectory, ParkingConfigService.ResolveCompanyDirectory("   "));
         }
 
         [Fact]

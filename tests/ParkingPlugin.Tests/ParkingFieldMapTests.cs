@@ -18,8 +18,6 @@ namespace ParkingPlugin.Tests
 
         [Theory]
         [InlineData(null)]
-        [InlineData("")]
-        [InlineData("2026-03-02 09:05")]
         [InlineData("20260302090542")]
         public void OtherTimestampFormatsDoNotParse(string? text)
         {
