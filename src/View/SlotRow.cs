@@ -46,7 +46,7 @@ namespace ParkingPlugin.View
             string vt = (vehicleType ?? string.Empty).Trim();
             int cap = capacity > 0 ? capacity : 1;
             if (string.IsNullOrEmpty(vt) && capacity <= 0) return string.Empty;
-            return string.IsNullOrEmpty(vt) ? $"Capacity={cap}" : $"{vt}|Capacity={cap}";
+            return $"{vt}|Capacity={cap}";
         }
     }
 }

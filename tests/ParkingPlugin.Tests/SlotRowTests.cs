@@ -22,11 +22,19 @@ namespace ParkingPlugin.Tests
         [Theory]
         [InlineData(" Car ", 3, "Car|Capacity=3")]
         [InlineData("Car", 0, "Car|Capacity=1")]
-        [InlineData("", 2, "Capacity=2")]
         [InlineData(null, 0, "")]
         public void SlotRuleIsWrittenBackInTheFormItIsRead(string? vehicleType, int capacity, string expected)
         {
             Assert.Equal(expected, SlotRow.FormatRule(vehicleType, capacity));
+        }
+
+        [Fact]
+        public void SlotWithoutAVehicleTypeKeepsItsCapacityWhenSavedAndLoaded()
+        {
+            SlotRow.ParseRule(SlotRow.FormatRule("", 2), out string parsedType, out int parsedCapacity);
+
+            Assert.Equal("", parsedType);
+            Assert.Equal(2, parsedCapacity);
         }
     }
 }
