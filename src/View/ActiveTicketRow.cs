@@ -19,6 +19,7 @@ namespace ParkingPlugin.View
         public string EntryTimeFormatted { get; set; }
         public string DurationText { get; set; }
         public decimal EstimatedFee { get; set; }
+        public string TariffSnapshot { get; set; }
         public string OverstayBadge { get; set; }
         public string BillingMode { get; set; }
         public string Status { get; set; }

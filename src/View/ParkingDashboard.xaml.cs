@@ -278,6 +278,7 @@ namespace ParkingPlugin.View
                     EntryTimeFormatted = entry.ToString("dd-MMM HH:mm"),
                     DurationText = $"{(int)duration.TotalHours}h {duration.Minutes}m",
                     EstimatedFee = calculatedFee,
+                    TariffSnapshot = snapshotJson,
                     OverstayBadge = isOverstay ? "⚠️ OVERSTAY" : "OK",
                     BillingMode = billingMode,
                     Status = (string?)r.splFld2 ?? "Active"
@@ -653,16 +654,21 @@ namespace ParkingPlugin.View
                 if (conn.State != ConnectionState.Open) conn.Open();
 
                 string exitTs = ParkingFieldMap.FormatTimestamp(DateTime.Now);
+                ParkingFieldMap.TryParseTimestamp(exitTs, out DateTime exitTime);
 
-                // The exit time is taken now, but the amount is EstimatedFee from the last
-                // refresh, not a fresh calculation. The details update overwrites rate and amount
-                // on every detail line of this bill.
+                // The amount is priced as LoadData prices it, at the recorded exit time. The
+                // details update overwrites rate and amount on every detail line of this bill.
+                var cfg = ParkingConfigService.Load(DBHelper.Instance.DBCompanyNamePath);
+                DateTime entry = ParkingFieldMap.TryParseTimestamp(r.EntryTime, out var parsedEntry) ? parsedEntry : r.BillDate;
+                var tariff = !string.IsNullOrWhiteSpace(r.TariffSnapshot) ? ParkingTariffEngine.DeserializeTariffSnapshot(r.TariffSnapshot) : cfg.GetTariffForVehicle(r.VehicleType);
+                decimal amount = tariff == null ? 0m : ParkingTariffEngine.CalculateFee(tariff, entry, exitTime > entry ? exitTime : entry, r.BillingMode,
+                    cfg.IsVipPlate(r.VehicleNo), cfg.HasActivePass(r.VehicleNo, exitTime)).NetAmount;
                 conn.Execute(@"
                     UPDATE Estimation_header SET fld7 = @ExitTs, net_amount = @Amt
                     WHERE bill_no = @BillNo AND splFld1 = @Marker;
                     UPDATE Estimation_details SET rate = @Amt, amount = @Amt
                     WHERE bill_no = @BillNo;",
-                    new { ExitTs = exitTs, Amt = r.EstimatedFee, BillNo = r.BillNo, Marker = "PARKING" });
+                    new { ExitTs = exitTs, Amt = amount, BillNo = r.BillNo, Marker = "PARKING" });
 
                 if (r.LocationId > 0)
                 {
