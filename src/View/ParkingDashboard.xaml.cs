@@ -676,7 +676,12 @@ namespace ParkingPlugin.View
                         new { Status = "Available", Id = r.LocationId });
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // The sales screen opens only after the exit time, amount and slot are written.
+                TxtStatus.Text = $"Checkout failed: {ex.Message}";
+                return;
+            }
 
             // RefreshFromHost is passed as the callback because it dispatches to the UI thread and
             // can therefore be called from any thread.
