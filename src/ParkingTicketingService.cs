@@ -237,7 +237,7 @@ namespace ParkingPlugin
                 // DbConnectionStringBuilder matches keys case-insensitively. A malformed string
                 // throws and falls through to null.
                 var dcsb = new DbConnectionStringBuilder { ConnectionString = connStr };
-                if (dcsb.TryGetValue("Data Source", out object val) && val != null)
+                if ((dcsb.TryGetValue("Data Source", out object val) || dcsb.TryGetValue("source", out val)) && val != null)
                 {
                     return val.ToString();
                 }
