@@ -77,8 +77,8 @@ namespace ParkingPlugin.Services
 
                     // The timeout is floored at 500 ms: a TimeoutMs of 0 gives 500, and 3000 stays
                     // 3000. A timeout or network error ends in the catch as "Gate unreachable".
-                    var cts = new CancellationTokenSource(Math.Max(500, config.TimeoutMs));
-                    var resp = await _httpClient.SendAsync(request, cts.Token).ConfigureAwait(false);
+                    using var cts = new CancellationTokenSource(Math.Max(500, config.TimeoutMs));
+                    using var resp = await _httpClient.SendAsync(request, cts.Token).ConfigureAwait(false);
                     return new GateTriggerResult
                     {
                         Success = resp.IsSuccessStatusCode,
