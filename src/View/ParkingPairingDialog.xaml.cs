@@ -250,7 +250,7 @@ namespace ParkingPlugin.View
                 barcode.WidthF = 220f;
                 barcode.HeightF = 220f;
 
-                var report = new DevExpress.XtraReports.UI.XtraReport();
+                using var report = new DevExpress.XtraReports.UI.XtraReport();
                 report.Bands.Add(new DetailBand());
                 report.Bands[0].Controls.Add(barcode);
                 // The page matches the 220 barcode size with zero margins, so the exported image

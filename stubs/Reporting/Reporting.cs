@@ -90,7 +90,7 @@ namespace DevExpress.XtraReports.UI
     {
     }
 
-    public class XtraReport
+    public class XtraReport : IDisposable
     {
         public List<Band> Bands { get; } = new List<Band>();
         public DXPaperKind PaperKind { get; set; }
@@ -114,6 +114,11 @@ namespace DevExpress.XtraReports.UI
                 byte[] png = new QRCoder.PngByteQRCode(data).GetGraphic(pixelsPerModule);
                 stream.Write(png, 0, png.Length);
             }
+        }
+
+        // The export holds nothing open, so there is nothing to release.
+        public void Dispose()
+        {
         }
     }
 }
