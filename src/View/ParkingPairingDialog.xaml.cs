@@ -161,13 +161,13 @@ namespace ParkingPlugin.View
         {
             try
             {
-                string roamingPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                string localAppDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "InventoryPlus", "Config", "ByocCloudSettings.json");
                 string appDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                     "InventoryPlus", "Config", "ByocCloudSettings.json");
 
                 // The LocalApplicationData file wins when both files exist.
-                string? byocPath = File.Exists(roamingPath) ? roamingPath :
+                string? byocPath = File.Exists(localAppDataPath) ? localAppDataPath :
                                    File.Exists(appDataPath) ? appDataPath : null;
 
                 if (byocPath == null) return url;
