@@ -562,7 +562,7 @@ namespace ParkingPlugin.View
                 // A vehicle-group item matches when its packing equals the vehicle type or its
                 // name contains it, ignoring case. Without a match, any vehicle item is used.
                 // Without any vehicle item, no detail line is written.
-                long qPackingId = conn.QueryFirstOrDefault<long>(@"
+                long vehicleItemId = conn.QueryFirstOrDefault<long>(@"
                     SELECT i.Id FROM Items i
                     INNER JOIN Item_groups g ON i.group_Id = g.Id
                     WHERE i.is_deleted = 0 AND g.is_deleted = 0
@@ -571,9 +571,9 @@ namespace ParkingPlugin.View
                     LIMIT 1;",
                     new { VType = vehicleType }, tx);
 
-                if (qPackingId <= 0)
+                if (vehicleItemId <= 0)
                 {
-                    qPackingId = conn.QueryFirstOrDefault<long>(@"
+                    vehicleItemId = conn.QueryFirstOrDefault<long>(@"
                         SELECT i.Id FROM Items i
                         INNER JOIN Item_groups g ON i.group_Id = g.Id
                         WHERE i.is_deleted = 0 AND g.is_deleted = 0
@@ -581,7 +581,7 @@ namespace ParkingPlugin.View
                         LIMIT 1;", transaction: tx);
                 }
 
-                if (qPackingId > 0)
+                if (vehicleItemId > 0)
                 {
                     // The detail line uses the prepaid amount when positive, otherwise the flat
                     // entry rate, which may be 0. The detail Loc_Id falls back to 1 when no slot
@@ -595,7 +595,7 @@ namespace ParkingPlugin.View
                             LocId = locId > 0L ? locId : 1L,
                             BillNo = billNo,
                             BillDt = now.Date,
-                            ItemId = qPackingId,
+                            ItemId = vehicleItemId,
                             Rate = entryRate
                         }, tx);
                 }
