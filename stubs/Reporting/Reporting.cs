@@ -50,10 +50,7 @@ namespace DevExpress.XtraPrinting.BarCode
 
     public enum QRCodeErrorCorrectionLevel
     {
-        L,
-        M,
-        Q,
-        H
+        L
     }
 
     public enum QRCodeVersion
